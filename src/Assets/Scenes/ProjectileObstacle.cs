@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Assets.Scenes
+{
+    /// <summary>
+    /// Marker component with no behaviour of its own.
+    /// </summary>
+    public class ProjectileObstacle : MonoBehaviour
+    {
+    }
+}

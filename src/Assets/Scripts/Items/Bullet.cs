@@ -1,0 +1,9 @@
+namespace Assets.Scripts.Items
+{
+    /// <summary>
+    /// Behaves exactly like Projectile.
+    /// </summary>
+    public class Bullet : Projectile
+    {
+    }
+}
