@@ -18,6 +18,17 @@ public class ArenaCharacter : ArenaObject
     [JsonProperty("health")]
     protected float _health;
 
+    public float Network_health
+    {
+        get => _health;
+        set
+        {
+            var oldValue = _health;
+            _health = value;
+            if (oldValue != value) OnHealthChanged(value, oldValue);
+        }
+    }
+
     protected int _sightRange = 5;
 
     protected int _csFogWarIndex;
@@ -49,7 +60,7 @@ public class ArenaCharacter : ArenaObject
         _smoothFollow.target = transform;
     }
 
-    public virtual async UniTask<ArenaCharacter> Init(NetworkMatchService matchService, float health, int sightRange)
+    public virtual async UniTask<ArenaCharacter> Init(NetworkMatchService matchService, float health, int sightRange = 5)
     {
         Init(matchService);
         Network_health = health;

@@ -1,5 +1,4 @@
 using Assets.Scripts.Items;
-using Assets.Scripts.Items.Arguments;
 using UnityEngine;
 
 public class TestCollider : MonoBehaviour

@@ -2,7 +2,6 @@ using Assets.Scripts.Items;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using UnityEngine;
-using EvveRa.Mirror.Scripts;
 
 namespace Assets.Scenes
 {

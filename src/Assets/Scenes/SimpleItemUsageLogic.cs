@@ -2,7 +2,6 @@ using Assets.Scripts.Items;
 using Cysharp.Threading.Tasks;
 using System.Collections.Generic;
 using UnityEngine;
-using EvveRa.Mirror.Scripts;
 using static UnityEngine.Random;
 
 namespace Assets.Scenes

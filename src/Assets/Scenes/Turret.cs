@@ -1,4 +1,3 @@
-using Assets.Scripts.Utils.Class;
 using Cysharp.Threading.Tasks;
 using Mirror;
 using System.Collections.Generic;

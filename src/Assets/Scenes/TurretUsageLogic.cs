@@ -1,5 +1,4 @@
 using Assets.Scripts.Network;
-using Assets.Scripts.Projectiles;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 

@@ -12,6 +12,11 @@ namespace Assets.Scripts.Items
     {
         [SyncVar]
         protected NetworkMatchService _matchService;
+        public NetworkMatchService Network_matchService
+        {
+            get => _matchService;
+            set => _matchService = value;
+        }
         protected Collider[] _colliders;
 
         public Vector3 InitPosition { get; protected set; }

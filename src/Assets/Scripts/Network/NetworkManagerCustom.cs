@@ -270,12 +270,12 @@ namespace Assets.Scripts.Network
         }
 
         public async UniTask<ArenaObject> SpawnArenaObject(ArenaObject arenaObjectPrefab, ArenaCharacter arenaCharacterOwner,
-                Vector3? position = null, Quaternion? rotation = null, bool waitBeforeSpawnCompleted = true)
+                Vector3? position = null, Quaternion? rotation = null, bool waitBeforeSpawnCompleted = true, bool isSpawnClient = true, bool isPrefab = true)
         {
             Vector3 initPosition = position.HasValue ? position.Value : transform.position;
             Quaternion initRotation = rotation.HasValue ? rotation.Value : Quaternion.identity;
 
-            var colliders = arenaObjectPrefab.GetComponentsInChildren<Collider>();
+            var colliders = isPrefab ? arenaObjectPrefab.GetComponentsInChildren<Collider>() : new Collider[0];
             foreach (var collider in colliders)
             {
                 collider.enabled = false;
@@ -286,9 +286,9 @@ namespace Assets.Scripts.Network
             var arenaObject = arenaObjectGO.GetComponent<ArenaObject>().SetOwner(arenaCharacterOwner);
             arenaObject.name = $"{arenaObjectPrefab.name} [owner={arenaCharacterOwner}]";
 
-            NetworkServer.Spawn(arenaObject.gameObject, arenaCharacterOwner?.connectionToClient);
+            NetworkServer.Spawn(arenaObject.gameObject, isSpawnClient ? arenaCharacterOwner?.connectionToClient : null);
 
-            if (arenaCharacterOwner is Player player)
+            if (isSpawnClient && arenaCharacterOwner is Player player)
                 arenaObject.netIdentity.AssignClientAuthority(player.connectionToClient);
 
 

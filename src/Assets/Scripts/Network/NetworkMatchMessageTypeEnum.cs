@@ -4,7 +4,6 @@ namespace Assets.Scripts.Network
     using Mirror;
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
-    using Unity.VisualScripting;
     using UnityEngine;
 
     /// <summary>

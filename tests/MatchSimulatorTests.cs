@@ -1,0 +1,45 @@
+using System.Linq;
+using Assets.Scripts.Test;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class MatchSimulatorTests
+{
+    static void Press(KeyCode key)
+    {
+        Input.Press(key);
+        Engine.Step();
+    }
+
+    [Fact]
+    public void UsersFillTwoSeatMatchesAndADisconnectedUserIsRemoved()
+    {
+        Engine.Reset();
+        var matches = new GameObject("Test").AddComponent<Test>().matches;
+        Engine.Step();
+
+        Press(KeyCode.Alpha1);
+        Press(KeyCode.Alpha2);
+        Engine.Run(0.1f);
+        var first = Assert.Single(matches.dictionary.Values);
+        Assert.Equal(new[] { 1, 2 }, first.players.Keys.OrderBy(k => k));
+
+        Press(KeyCode.Alpha3);
+        Engine.Run(1);
+        Assert.Equal(1, matches.Count);
+        Engine.Run(4);
+        Assert.Equal(2, matches.Count);
+        Assert.Equal(3, matches.GetMatchByUserId(3).players.Keys.Single());
+
+        Press(KeyCode.Alpha1);
+        Engine.Run(0.1f);
+        Assert.False(first.GetMatchPlayer(1).Connected);
+        Engine.Run(4);
+        Assert.NotNull(first.GetMatchPlayer(1));
+        Engine.Run(2);
+        Assert.Null(first.GetMatchPlayer(1));
+        Assert.True(first.GetMatchPlayer(2).Connected);
+    }
+}
