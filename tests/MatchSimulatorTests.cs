@@ -1,5 +1,4 @@
 using System.Linq;
-using Assets.Scripts.Test;
 using UnityEngine;
 using Xunit;
 
@@ -16,8 +15,7 @@ public class MatchSimulatorTests
     [Fact]
     public void UsersFillTwoSeatMatchesAndADisconnectedUserIsRemoved()
     {
-        Engine.Reset();
-        var matches = new GameObject("Test").AddComponent<Test>().matches;
+        var matches = ArenaScene.StartMatchSimulator().matches;
         Engine.Step();
 
         Press(KeyCode.Alpha1);

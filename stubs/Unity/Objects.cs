@@ -211,6 +211,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent => _parent;
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
 
         public Vector3 position
         {
