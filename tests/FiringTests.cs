@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Assets.Scripts.Items;
@@ -11,13 +10,6 @@ using Object = UnityEngine.Object;
 public class FiringTests
 {
     static Projectile[] Pellets() => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None);
-
-    /// <summary>Clicks so that the aim is x, z from the local character (Player adds the camera and the muzzle to the click).</summary>
-    static string ClickToward(Session session, float x, float z)
-    {
-        var aim = new Vector3(x, 0, z) - Camera.main.transform.position;
-        return session.Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", aim.x, aim.z));
-    }
 
     [Fact]
     public void AButtonPerSelectableProjectileChoosesItForTheLocalPlayer()
@@ -39,7 +31,7 @@ public class FiringTests
         var local = session.Local;
         var remote = session.Remote;
 
-        var log = ClickToward(session, 3, 0) + session.Do("wait 0.1");
+        var log = session.ClickToward(3, 0) + session.Do("wait 0.1");
         var pellets = Pellets();
         Assert.Equal(3, pellets.Length);
         Assert.Single(Regex.Matches(log, @"Sound fire at \(-3\.00, 0\.00, 0\.00\)"));
@@ -51,7 +43,7 @@ public class FiringTests
             Assert.Equal(local.transform.position, pellet.InitPosition);
         }
 
-        log = ClickToward(session, 3, 0) + session.Do("wait 0.1");
+        log = session.ClickToward(3, 0) + session.Do("wait 0.1");
         Assert.Empty(Pellets().Except(pellets));
         Assert.DoesNotContain("Sound fire", log);
 
@@ -63,7 +55,7 @@ public class FiringTests
         Assert.Equal(100, local.Network_health);
 
         session.Do("wait 0.2");
-        ClickToward(session, 3, 0);
+        session.ClickToward(3, 0);
         session.Do("wait 0.1");
         Assert.Equal(3, Pellets().Length);
     }
@@ -73,7 +65,7 @@ public class FiringTests
     {
         var session = new Session("wait 1");
 
-        ClickToward(session, 3, 4);
+        session.ClickToward(3, 4);
         session.Do("wait 0.1");
         var towardObstacle = Pellets();
         session.Do("wait 0.5");
@@ -81,7 +73,7 @@ public class FiringTests
         Assert.All(towardObstacle, p => Assert.InRange(p.PassedWay, 3f, 4.5f));
 
         session.Do("wait 0.5");
-        ClickToward(session, 0, -6);
+        session.ClickToward(0, -6);
         session.Do("wait 0.1");
         var intoTheOpen = Pellets();
         session.Do("wait 0.7");
@@ -102,7 +94,7 @@ public class FiringTests
         float previous = 100;
         for (int volley = 0; volley < 10 && remote; volley++)
         {
-            ClickToward(session, 3, 0);
+            session.ClickToward(3, 0);
             session.Do("wait 0.6");
             Assert.True(remote.Network_health < previous);
             Assert.Equal(remote.Network_health.ToString(), label.text);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Assets.Scripts.Network;
@@ -22,6 +23,13 @@ public sealed class Session
     public Match Match => Manager.matches.dictionary.Values.Single();
     public Player Local => Object.FindObjectsByType<Player>(FindObjectsSortMode.None).Single(p => p.isOwned);
     public Player Remote => Object.FindObjectsByType<Player>(FindObjectsSortMode.None).Single(p => !p.isOwned);
+
+    /// <summary>Clicks so that the aim is x, z from the local character (Player adds the camera and the muzzle to the click).</summary>
+    public string ClickToward(float x, float z)
+    {
+        var aim = new Vector3(x, 0, z) - Camera.main.transform.position;
+        return Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", aim.x, aim.z));
+    }
 
     /// <summary>Runs the commands and returns what they logged.</summary>
     public string Do(params string[] commands)

@@ -37,10 +37,8 @@ namespace Assets.Scenes
 
         public override async UniTask Use()
         {
+            // Base Use starts the delayed explosion of each pellet through DestroyProjectile.
             await base.Use();
-            // Base Use already started the delayed explosion for each pellet; this starts a second
-            // one per pellet.
-            _pellet.ForEach(p => DestroyProjectile(p));
         }
 
         protected override async void DestroyProjectile(Projectile projectile)
