@@ -1,8 +1,13 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Assets.Scenes;
+using Match = Assets.Scripts.Network.Match;
+using Mirror;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class ArenaTests
 {
@@ -62,10 +67,16 @@ public class ArenaTests
         var match = session.Match;
         var remote = session.Remote;
         var user = match.players.Values.Single(p => p.Character == remote);
+        match.matchService.CmdSet(remote, 3);
+        match.matchService.ItemsController.CmdFire(remote, remote.transform.position);
+        session.Do("wait 0.2");
+        var mine = Object.FindObjectsByType<Mine>(FindObjectsSortMode.None).Single();
+        Assert.Same(remote.connectionToClient, mine.connectionToClient);
 
         session.Do("leave 1");
         Assert.False(user.Connected);
         Assert.False(remote);
+        Assert.Null(mine.connectionToClient);
         session.Do("wait 4");
         Assert.Contains(user.UserId, match.players.Keys);
         session.Do("wait 2");
@@ -77,5 +88,27 @@ public class ArenaTests
         session.Do("wait 3");
         Assert.Equal(0, session.Manager.matches.Count);
         Assert.False(match.matchService);
+    }
+
+    [Fact]
+    public void AMatchAdmitsNewUsersUntilFullRefusesAConnectedUserAndReconnectsADisconnectedOne()
+    {
+        Engine.Reset();
+        var match = new Match(Guid.NewGuid(), null, 2);
+        NetworkConnectionToClient first = new(10), second = new(11), later = new(12);
+
+        Assert.Equal(Match.AddPlayerResultEnum.SuccessAdded, match.TryAddOrReconnectPlayer(first, 1, out _));
+        Assert.Equal(Match.AddPlayerResultEnum.FailureAlreadyConnected, match.TryAddOrReconnectPlayer(later, 1, out _));
+        Assert.Equal(Match.AddPlayerResultEnum.SuccessAdded, match.TryAddOrReconnectPlayer(second, 2, out _));
+        Assert.Equal(Match.AddPlayerResultEnum.FailureMaxPlayers, match.TryAddOrReconnectPlayer(later, 3, out _));
+
+        match.DisconnectPlayer(1);
+        Assert.Equal(1, match.PlayersInMatchConnected);
+        Assert.Equal(Match.AddPlayerResultEnum.FailureMaxPlayers, match.TryAddOrReconnectPlayer(later, 3, out _));
+        Assert.Equal(Match.AddPlayerResultEnum.SuccessReconnected, match.TryAddOrReconnectPlayer(later, 1, out var back));
+        Assert.True(back.Connected);
+        Assert.Same(later, back.Conn);
+        Assert.Same(first, back.ConnPrev);
+        Assert.Equal(2, match.PlayersInMatchConnected);
     }
 }

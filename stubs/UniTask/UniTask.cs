@@ -143,17 +143,6 @@ namespace Cysharp.Threading.Tasks
             await continuation();
         }
 
-        /// <summary>Runs on without being awaited; a fault is logged.</summary>
-        public void Forget()
-        {
-            var awaiter = GetAwaiter();
-            awaiter.OnCompleted(() =>
-            {
-                try { awaiter.GetResult(); }
-                catch (Exception e) { Debug.LogException(e); }
-            });
-        }
-
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
             readonly UniTaskPromise _promise;
@@ -201,42 +190,42 @@ namespace Cysharp.Threading.Tasks
 
     public struct AsyncUniTaskMethodBuilder
     {
-        UniTaskPromise _promise;
+        AsyncUniTaskMethodBuilder<object> _builder;
 
         public static AsyncUniTaskMethodBuilder Create() => default;
-        public UniTask Task => new(_promise ??= new UniTaskPromise());
+        public UniTask Task => new(_builder.Promise);
         public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine => stateMachine.MoveNext();
         public void SetStateMachine(IAsyncStateMachine stateMachine) { }
-        public void SetResult() => (_promise ??= new UniTaskPromise()).TrySetResult(null);
-        public void SetException(Exception exception) => (_promise ??= new UniTaskPromise()).TrySetException(exception);
+        public void SetResult() => _builder.SetResult(null);
+        public void SetException(Exception exception) => _builder.SetException(exception);
 
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
-        {
-            _promise ??= new UniTaskPromise();
-            Builders.Resume(ref awaiter, stateMachine);
-        }
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine =>
+            _builder.AwaitOnCompleted(ref awaiter, ref stateMachine);
 
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine =>
-            AwaitOnCompleted(ref awaiter, ref stateMachine);
+            _builder.AwaitOnCompleted(ref awaiter, ref stateMachine);
     }
 
     public struct AsyncUniTaskMethodBuilder<T>
     {
         UniTaskPromise _promise;
 
+        internal UniTaskPromise Promise => _promise ??= new UniTaskPromise();
+
         public static AsyncUniTaskMethodBuilder<T> Create() => default;
-        public UniTask<T> Task => new(_promise ??= new UniTaskPromise());
+        public UniTask<T> Task => new(Promise);
         public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine => stateMachine.MoveNext();
         public void SetStateMachine(IAsyncStateMachine stateMachine) { }
-        public void SetResult(T result) => (_promise ??= new UniTaskPromise()).TrySetResult(result);
-        public void SetException(Exception exception) => (_promise ??= new UniTaskPromise()).TrySetException(exception);
+        public void SetResult(T result) => Promise.TrySetResult(result);
+        public void SetException(Exception exception) => Promise.TrySetException(exception);
 
+        /// <summary>Makes the promise first, so that the boxed copy of the state machine completes the same one.</summary>
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
             where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
         {
-            _promise ??= new UniTaskPromise();
+            _ = Promise;
             Builders.Resume(ref awaiter, stateMachine);
         }
 

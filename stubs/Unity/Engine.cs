@@ -196,13 +196,12 @@ namespace UnityEngine
     {
         public static float deltaTime => Engine.DeltaTime;
         public static float fixedDeltaTime => Engine.DeltaTime;
-        public static float time => Engine.Milliseconds / 1000f;
     }
 
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Tab = 9,
+        Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7,
     }
 
     /// <summary>What the host sets (Press, Click, SetAxis, PressButton) the next frame sees; a press lasts one frame.</summary>

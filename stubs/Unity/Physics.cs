@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force, Acceleration }
 
     public class Collider : Component
     {
@@ -39,9 +39,8 @@ namespace UnityEngine
         public bool useGravity = true;
         public Vector3 velocity { get; set; }
 
-        /// <summary>A unit mass: Force and Acceleration act over one physics step, Impulse and VelocityChange at once.</summary>
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
-            velocity += mode is ForceMode.Force or ForceMode.Acceleration ? force * Time.fixedDeltaTime : force;
+        /// <summary>A unit mass: the force acts over one physics step.</summary>
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += force * Time.fixedDeltaTime;
 
         /// <summary>Pushes away from the explosion with the whole force, as a Force over one step.</summary>
         public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0) =>
