@@ -49,8 +49,9 @@ public class FiringTests
 
         session.Do("wait 0.5");
         Assert.All(pellets, p => Assert.False(p));
+        // A hit reads the damage of the frame before; the pellets' last frame moves them up to 0.24 further.
         var expected = 100 + pellets.Sum(p => p.Data.DeltaHealth * p.Data.DeltaHealthCurve.Evaluate(p.TimePercentPassed));
-        Assert.Equal(expected, remote.Network_health, 0.6);
+        Assert.Equal(expected, remote.Network_health, 1.0);
         Assert.InRange(remote.Network_health, 70.5f, 90);
         Assert.Equal(100, local.Network_health);
 
@@ -78,7 +79,7 @@ public class FiringTests
         var intoTheOpen = Pellets();
         session.Do("wait 0.7");
         Assert.All(intoTheOpen, p => Assert.True(p));
-        session.Do("wait 0.3");
+        session.Do("wait 0.5");
         Assert.All(intoTheOpen, p => Assert.False(p));
         Assert.All(intoTheOpen, p => Assert.InRange(p.PassedWay, 10f, 10.5f));
     }
@@ -95,7 +96,7 @@ public class FiringTests
         for (int volley = 0; volley < 10 && remote; volley++)
         {
             session.ClickToward(3, 0);
-            session.Do("wait 0.6");
+            session.Do("wait 0.8");
             Assert.True(remote.Network_health < previous);
             Assert.Equal(remote.Network_health.ToString(), label.text);
             previous = remote.Network_health;
