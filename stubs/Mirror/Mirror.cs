@@ -89,10 +89,8 @@ namespace Mirror
 
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
-            if (!player.GetComponent<NetworkIdentity>()?.spawned ?? true) Spawn(player);
-            var identity = player.GetComponent<NetworkIdentity>();
-            identity.connectionToClient = conn;
-            conn.identity = identity;
+            Spawn(player, conn);
+            conn.identity = player.GetComponent<NetworkIdentity>();
             return true;
         }
 

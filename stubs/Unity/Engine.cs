@@ -116,11 +116,14 @@ namespace UnityEngine
         internal static IEnumerable<GameObject> SceneObjects() =>
             s_objects.Where(go => go.InScene && go.activeInHierarchy).ToList();
 
+        /// <summary>The components of type T on active objects in the scene, as they stand now.</summary>
+        internal static List<T> SceneComponents<T>() => SceneObjects().SelectMany(go => go._components).OfType<T>().ToList();
+
         static bool Alive(MonoBehaviour b) => !b._destroyed && b.enabled && b.gameObject.InScene && b.gameObject.activeInHierarchy;
 
         static void ForEachBehaviour(Action<MonoBehaviour> action)
         {
-            foreach (var b in SceneObjects().SelectMany(go => go._components).OfType<MonoBehaviour>().ToList())
+            foreach (var b in SceneComponents<MonoBehaviour>())
                 if (Alive(b)) action(b);
         }
 

@@ -46,7 +46,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            Engine.SceneObjects().SelectMany(go => go._components).OfType<T>().ToArray();
+            Engine.SceneComponents<T>().ToArray();
 
         static Object Clone(Object original, Transform parent, Vector3? position)
         {

@@ -84,11 +84,11 @@ namespace UnityEngine
         static Transform Root(Transform t) => t.parent is null ? t : Root(t.parent);
 
         static List<SphereCollider> Active() =>
-            Engine.SceneObjects().SelectMany(go => go._components).OfType<SphereCollider>().Where(c => c.enabled).ToList();
+            Engine.SceneComponents<SphereCollider>().Where(c => c.enabled).ToList();
 
         internal static void Step()
         {
-            foreach (var body in Engine.SceneObjects().SelectMany(go => go._components).OfType<Rigidbody>().ToList())
+            foreach (var body in Engine.SceneComponents<Rigidbody>())
                 body.transform.position += body.velocity * Time.fixedDeltaTime;
 
             var colliders = Active();
