@@ -204,6 +204,9 @@ public static class ArenaScene
             case "key":
                 Input.Press(Enum.Parse<KeyCode>(words[1]));
                 break;
+            case "button":
+                Input.PressButton(words[1]);
+                break;
             case "click":
                 Input.Click(Number(1), Number(2));
                 break;

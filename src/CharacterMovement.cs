@@ -34,6 +34,7 @@ public class CharacterMovement : NetworkBehaviour
     {
         Vector3 movement = new Vector3(horizontalInput, 0, verticalInput);
         Vector3 targetVelocity = movement * moveSpeed;
+        targetVelocity.y = isJumping ? Mathf.Sqrt(jumpHeight * -2f * gravity) : rb.velocity.y;
         
         rb.velocity = targetVelocity;
     }

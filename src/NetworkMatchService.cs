@@ -77,6 +77,7 @@ public class NetworkMatchService : NetworkMatch
     [Command(requiresAuthority = false)]
     public void CmdSet(Player player, int projectileId)
     {
+        if (ItemsController.GetProjectileData(projectileId)?.IsSelectable != true) return;
         playerProjectile[player] = projectileId;
     }
 

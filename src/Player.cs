@@ -14,17 +14,15 @@ public class Player : ArenaCharacter
         {
             if (Input.GetMouseButtonDown(0) && !EventSystem.current.IsPointerOverGameObject())
             {
-                CmdFire(this, Input.mousePosition);
+                CmdFire(this, Camera.main.ScreenToWorldPoint(Input.mousePosition));
             }
         }
     }
 
 
     [Command]
-    private void CmdFire(Player player, Vector3 mousePosition)
+    private void CmdFire(Player player, Vector3 target)
     {
-        Vector3 target = Camera.main.ScreenToWorldPoint(mousePosition) + _muzzle.transform.position;
-
         Network_matchService.ItemsController.CmdFire(player, target);
     }
 

@@ -26,6 +26,11 @@ public class ArenaTests
         Assert.All(match.matchService.players, p => Assert.NotEqual(-1, p.UserId));
         Assert.Equal(session.Local.transform, Camera.main.GetComponent<SmoothFollow>().target);
         Assert.InRange(Camera.main.transform.position.x, -3f, -0.1f);
+
+        session.Manager.ConnectClient();
+        session.Manager.ConnectClient();
+        session.Do("wait 1");
+        Assert.Equal(4, match.matchService.players.Count);
     }
 
     [Fact]
@@ -58,6 +63,11 @@ public class ArenaTests
         session.Do("wait 0.5");
         Assert.Equal(stopped, local.position);
         Assert.Equal(remote, session.Remote.transform.position);
+
+        session.Do("button Jump", "wait 0.2");
+        Assert.InRange(local.position.y, 0.5f, 2f);
+        session.Do("wait 1.5");
+        Assert.Equal(stopped, local.position);
     }
 
     [Fact]
@@ -88,6 +98,8 @@ public class ArenaTests
         session.Do("wait 3");
         Assert.Equal(0, session.Manager.matches.Count);
         Assert.False(match.matchService);
+        session.Do("wait 2");
+        Assert.Equal(5, match.AbandonedSeconds);
     }
 
     [Fact]
@@ -102,6 +114,7 @@ public class ArenaTests
         Assert.Equal(Match.AddPlayerResultEnum.SuccessAdded, match.TryAddOrReconnectPlayer(second, 2, out _));
         Assert.Equal(Match.AddPlayerResultEnum.FailureMaxPlayers, match.TryAddOrReconnectPlayer(later, 3, out _));
 
+        match.DisconnectPlayer(1);
         match.DisconnectPlayer(1);
         Assert.Equal(1, match.PlayersInMatchConnected);
         Assert.Equal(Match.AddPlayerResultEnum.FailureMaxPlayers, match.TryAddOrReconnectPlayer(later, 3, out _));

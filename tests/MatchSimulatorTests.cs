@@ -33,11 +33,16 @@ public class MatchSimulatorTests
 
         Press(KeyCode.Alpha1);
         Engine.Run(0.1f);
-        Assert.False(first.GetMatchPlayer(1).Connected);
+        var leaver = first.GetMatchPlayer(1);
+        Assert.False(leaver.Connected);
+        first.DisconnectPlayer(1);
+        Assert.Equal(1, first.PlayersInMatchConnected);
         Engine.Run(4);
         Assert.NotNull(first.GetMatchPlayer(1));
         Engine.Run(2);
         Assert.Null(first.GetMatchPlayer(1));
         Assert.True(first.GetMatchPlayer(2).Connected);
+        Engine.Run(2);
+        Assert.Equal(5, leaver.DisconnectedSeconds);
     }
 }

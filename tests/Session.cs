@@ -24,10 +24,10 @@ public sealed class Session
     public Player Local => Object.FindObjectsByType<Player>(FindObjectsSortMode.None).Single(p => p.isOwned);
     public Player Remote => Object.FindObjectsByType<Player>(FindObjectsSortMode.None).Single(p => !p.isOwned);
 
-    /// <summary>Clicks so that the aim is x, z from the local character (Player adds the camera and the muzzle to the click).</summary>
+    /// <summary>Clicks the screen point over x, z from the local character (screen x, y are world x, z from the camera).</summary>
     public string ClickToward(float x, float z)
     {
-        var aim = new Vector3(x, 0, z) - Camera.main.transform.position;
+        var aim = Local.transform.position + new Vector3(x, 0, z) - Camera.main.transform.position;
         return Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", aim.x, aim.z));
     }
 

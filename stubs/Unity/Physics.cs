@@ -1,6 +1,6 @@
 // Stand-in for Unity's physics (UnityEngine: Collider, SphereCollider, Rigidbody, Physics, LayerMask).
 // Not Unity: velocities move their objects, sphere overlaps raise trigger messages, rays hit spheres;
-// no built-in gravity and no collision response.
+// gravity pulls bodies that use it down to a flat floor at y = 0; no other collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -89,7 +89,13 @@ namespace UnityEngine
         internal static void Step()
         {
             foreach (var body in Engine.SceneComponents<Rigidbody>())
+            {
+                if (body.useGravity) body.velocity += new Vector3(0, -9.81f, 0) * Time.fixedDeltaTime;
                 body.transform.position += body.velocity * Time.fixedDeltaTime;
+                if (!body.useGravity || body.transform.position.y >= 0) continue;
+                body.transform.position = new Vector3(body.transform.position.x, 0, body.transform.position.z);
+                body.velocity = new Vector3(body.velocity.x, 0, body.velocity.z);
+            }
 
             var colliders = Active();
             var now = new HashSet<(SphereCollider, SphereCollider)>();

@@ -1,5 +1,5 @@
 // Stand-in for Unity's value types and small helpers (UnityEngine: Vector3, Quaternion, Color,
-// Color32, Random, AnimationCurve). Not Unity: only what src/ and the host call.
+// Color32, Random, Mathf, AnimationCurve). Not Unity: only what src/ and the host call.
 using System;
 
 namespace UnityEngine
@@ -82,6 +82,11 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) => minInclusive < maxExclusive ? s_random.Next(minInclusive, maxExclusive) : minInclusive;
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_random.NextDouble() * (maxInclusive - minInclusive);
+    }
+
+    public static class Mathf
+    {
+        public static float Sqrt(float f) => MathF.Sqrt(f);
     }
 
     /// <summary>Linear between its keys, clamped outside them.</summary>

@@ -18,9 +18,10 @@ namespace Assets.Scenes
             await base.Init(matchService, projectileData, networkItemsController);
             RadiusOfExplosion = radiusOfExplosion;
             
-            // Visibility is resent whenever a player's ownership is set, so late changes still
-            // hide the mine from others.
+            // Visibility is resent whenever a player's ownership is set, until the mine is destroyed,
+            // so late changes still hide the mine from others.
             _matchService.PlayerOwnershipSet += OnPlayerOwnershipSet;
+            Destroyed += _ => _matchService.PlayerOwnershipSet -= OnPlayerOwnershipSet;
             return this;
         }
 

@@ -22,9 +22,12 @@ namespace Assets.Scenes
             for (int i = 0; i < _projectileData.PartsCount; i++)
             {
                 // Stops spawning if the initiator is gone mid-use; already spawned pellets are
-                // then never launched.
+                // then removed unlaunched.
                 if (ArenaCharacterInitiator == null)
+                {
+                    _pellet.ForEach(p => _itemsController.Destroy(p.gameObject));
                     return;
+                }
 
                 var projectile = await _itemsController.MatchService.NetworkManager.SpawnArenaObject(_projectileData.ArenaObjectPrefab, ArenaCharacterInitiator, ArenaCharacterInitiator.transform.position, Quaternion.identity, isPrefab: false) as Projectile;
                 _pellet.Add(projectile);
@@ -82,9 +85,10 @@ namespace Assets.Scenes
             // it first.
             UniTask.WhenAny(
                 UniTask.WaitUntil(() => projectile == null),
-                UniTask.WaitUntil(() => projectile.TimePercentPassed >= 1).ContinueWith(async () =>
+                UniTask.WaitUntil(() => projectile == null || projectile.TimePercentPassed >= 1).ContinueWith(async () =>
                 {
-                    await _itemsController.Destroy(projectile.gameObject);
+                    if (projectile)
+                        await _itemsController.Destroy(projectile.gameObject);
                 })
                 );
         }

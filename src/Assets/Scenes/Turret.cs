@@ -109,7 +109,9 @@ namespace Assets.Scenes
             {
                 // _wait is held during the post-shot delay, keeping shots at least
                 // _delayAfterTurretShootMilliseconds apart.
-                await UniTask.WaitUntil(() => Targets.Count != 0 && !_wait);
+                await UniTask.WaitUntil(() => (Targets.Count != 0 && !_wait) || _cts.IsCancellationRequested);
+                if (_cts.IsCancellationRequested)
+                    return;
 
                 Target = Targets[Random.Range(0, Targets.Count)];
 

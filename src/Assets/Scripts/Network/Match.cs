@@ -52,6 +52,8 @@ namespace Assets.Scripts.Network
 
         [JsonProperty] public int AbandonedSeconds { get; private set; } = 0;
 
+        private int _abandons;
+
         public Match(Guid matchId, NetworkMatchService matchService, int maxPlayersInMatch)
         {
             this.matchId = matchId;
@@ -67,7 +69,7 @@ namespace Assets.Scripts.Network
         /// </summary>
         private async UniTaskVoid CheckPlayersForRemove()
         {
-            while (true)
+            while (matchService)
             {
                 for (int i = players.Count - 1; i >= 0; i--)
                 {
@@ -183,7 +185,7 @@ namespace Assets.Scripts.Network
                 Abandoned = players.All(kvp => kvp.Value.Connected == false); //если все отключены
                 // An abandon counter is started on every disconnect; the loop exits at once unless
                 // every player is disconnected.
-                CountTimeOfAbandon().Forget();
+                CountTimeOfAbandon(++_abandons).Forget();
             }
             else
             {
@@ -194,11 +196,12 @@ namespace Assets.Scripts.Network
             Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
         }
 
-        private async UniTaskVoid CountTimeOfAbandon()
+        private async UniTaskVoid CountTimeOfAbandon(int abandon)
         {
-            while (Abandoned)
+            while (Abandoned && AbandonedSeconds < 5)
             {
                 await UniTask.Delay(1000, false, PlayerLoopTiming.Update);
+                if (!Abandoned || abandon != _abandons) return;
                 AbandonedSeconds++;
             }
         }

@@ -156,6 +156,8 @@ namespace Assets.Scripts.Network
         [JsonProperty]
         public ArenaCharacter Character { get; private set; }
 
+        int _disconnections;
+
         public MatchPlayer(NetworkConnectionToClient conn, int userId, Guid matchId, bool connected)
         {
             Conn = conn;
@@ -170,9 +172,11 @@ namespace Assets.Scripts.Network
 
         public void SetConnected(bool connected)
         {
+            if (Connected == connected)
+                return;
             Connected = connected;
             if (!Connected)
-                CountTimeOfDisconnected().Forget();
+                CountTimeOfDisconnected(++_disconnections).Forget();
             else
                 DisconnectedSeconds = 0;
 
@@ -180,11 +184,12 @@ namespace Assets.Scripts.Network
             PlayerConnectionChanged?.Invoke(this);
         }
 
-        async UniTaskVoid CountTimeOfDisconnected()
+        async UniTaskVoid CountTimeOfDisconnected(int disconnection)
         {
-            while (!Connected)
+            while (!Connected && DisconnectedSeconds < 5)
             {
                 await UniTask.Delay(1000);
+                if (Connected || disconnection != _disconnections) return;
                 DisconnectedSeconds++;
             }
         }

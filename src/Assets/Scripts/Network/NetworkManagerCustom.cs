@@ -151,7 +151,7 @@ namespace Assets.Scripts.Network
         {
             conn.Send(new NetworkMatchMessage { type = NetworkMatchMessageTypeEnum.GetUserId });
 
-            await UniTask.WaitUntil(() => _playerReceiveUserIdFromClient && _playersConnUserIds.ContainsKey(conn));
+            await UniTask.WaitUntil(() => _playersConnUserIds.ContainsKey(conn));
             _playerReceiveUserIdFromClient = false;
 
             int userId = _playersConnUserIds[conn];
@@ -230,7 +230,10 @@ namespace Assets.Scripts.Network
 
 
             if (conn.identity == null)
+            {
                 LogsDesignManager.Log(UnityEngine.Color.cyan, $"OnServerAddPlayer {conn} exited before been completely added");
+                return null;
+            }
 
             var colliders = player.GetComponentsInChildren<Collider>();
             foreach (var collider in colliders)
@@ -245,6 +248,7 @@ namespace Assets.Scripts.Network
         public override void OnServerDisconnect(NetworkConnectionToClient conn)
         {
             matches.DisconnectPlayerFromMatch(conn);
+            _playersConnUserIds.Remove(conn);
             base.OnServerDisconnect(conn);
         }
 

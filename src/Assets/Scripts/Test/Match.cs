@@ -71,13 +71,15 @@ namespace Assets.Scripts.Test
 
         [JsonProperty] public int AbandonedSeconds { get; private set; } = 0;
 
+        private int _abandons;
+
         public Match(Guid matchId, NetworkMatchService matchService, int maxPlayersInMatch)
         {
             this.matchId = matchId;
             this.matchService = matchService;
             this.maxPlayersInMatch = maxPlayersInMatch;
-            // The removal loop is started once per match and never stops, so it keeps polling this
-            // match for as long as the process runs.
+            // The removal loop is started once per match and stops once every player is removed and
+            // the match has been abandoned for the 5 seconds after which Matches closes it.
             CheckPlayersForRemove().Forget();
             Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Match {matchId} created");
         }
@@ -90,7 +92,7 @@ namespace Assets.Scripts.Test
         {
             // Every second, any player who has been disconnected for 5 or more seconds is removed.
             // Removal can lag the threshold by up to about one tick.
-            while (true)
+            while (players.Count > 0 || AbandonedSeconds < 5)
             {
                 // Walks backwards by index because RemovePlayer shrinks the dictionary inside the
                 // loop.
@@ -192,8 +194,8 @@ namespace Assets.Scripts.Test
                 // the second disconnect sets it true.
                 Abandoned = players.All(kvp => kvp.Value.Connected == false); //если все отключены
                 // A counter loop is started on every disconnect, and it ends as soon as Abandoned
-                // turns false.
-                CountTimeOfAbandon().Forget();
+                // turns false, a later disconnect starts its own, or it reaches 5.
+                CountTimeOfAbandon(++_abandons).Forget();
             }
             else
             {
@@ -204,13 +206,13 @@ namespace Assets.Scripts.Test
             Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
         }
 
-        private async UniTaskVoid CountTimeOfAbandon()
+        private async UniTaskVoid CountTimeOfAbandon(int abandon)
         {
-            while (Abandoned)
+            while (Abandoned && AbandonedSeconds < 5)
             {
                 await UniTask.Delay(1000, false, PlayerLoopTiming.Update);
-                // Each running abandon loop adds one per second, so overlapping loops from several
-                // disconnects each add to AbandonedSeconds.
+                // Only the loop of the latest disconnect adds one per second.
+                if (!Abandoned || abandon != _abandons) return;
                 AbandonedSeconds++;
             }
         }

@@ -27,6 +27,8 @@ namespace Assets.Scripts.Test
 
         public event Action<MatchPlayer> PlayerConnectionChanged;
 
+        private int _disconnections;
+
         public MatchPlayer(int conn, int userId, Guid matchId, bool connected)
         {
             Conn = conn;
@@ -43,28 +45,30 @@ namespace Assets.Scripts.Test
 
 
         /// <summary>
-        /// Every call raises PlayerConnectionChanged, even if the state did not change. Repeating
-        /// false would start another counter and make Match decrement its connected count again.
+        /// Only a change of state raises PlayerConnectionChanged, so repeating false starts no
+        /// second counter and Match does not decrement its connected count again.
         /// </summary>
         public void SetConnected(bool connected)
         {
+            if (Connected == connected) return;
             Connected = connected;
             // Disconnecting starts a per-second counter; reconnecting resets it to 0, and that
             // also ends the loop at its next check.
-            if (!Connected) CountTimeOfDisconnected().Forget();
+            if (!Connected) CountTimeOfDisconnected(++_disconnections).Forget();
             else DisconnectedSeconds = 0;
 
             Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={UserId} {(Connected ? "connected" : "disconnected")} match {MatchId}");
             PlayerConnectionChanged?.Invoke(this);
         }
 
-        private async UniTaskVoid CountTimeOfDisconnected()
+        private async UniTaskVoid CountTimeOfDisconnected(int disconnection)
         {
-            while (!Connected)
+            while (!Connected && DisconnectedSeconds < 5)
             {
                 await UniTask.Delay(1000, false, PlayerLoopTiming.Update);
                 // Incremented after each 1000 ms delay, so the value reaches 5 about five seconds
-                // after disconnect, which is the removal threshold in Match.
+                // after disconnect, which is the removal threshold in Match, and stops there.
+                if (Connected || disconnection != _disconnections) return;
                 DisconnectedSeconds++;
             }
         }
