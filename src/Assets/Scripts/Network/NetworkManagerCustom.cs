@@ -86,7 +86,6 @@ namespace Assets.Scripts.Network
         public readonly Matches matches = new Matches();
 
         MirrorMessageManager _messageManager;
-        bool _playerReceiveUserIdFromClient;
 
         public event Action<NetworkConnectionToClient> ClientConnected;
         public event Action<Player> PlayerAdded;
@@ -124,7 +123,6 @@ namespace Assets.Scripts.Network
         void OnReceiveMessage(NetworkConnectionToClient conn, NetworkMatchMessage msg)
         {
             _playersConnUserIds.Add(conn, msg.userId);
-            _playerReceiveUserIdFromClient = true;
         }
 
         public override void OnStartClient()
@@ -152,7 +150,6 @@ namespace Assets.Scripts.Network
             conn.Send(new NetworkMatchMessage { type = NetworkMatchMessageTypeEnum.GetUserId });
 
             await UniTask.WaitUntil(() => _playersConnUserIds.ContainsKey(conn));
-            _playerReceiveUserIdFromClient = false;
 
             int userId = _playersConnUserIds[conn];
             LogsDesignManager.Log(UnityEngine.Color.cyan, $"OnServerAddPlayer conn:{conn} userId:{userId}");
