@@ -60,7 +60,7 @@ namespace Assets.Scripts.Network
             this.matchService = matchService;
             this.maxPlayersInMatch = maxPlayersInMatch;
             CheckPlayersForRemove().Forget();
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Match {matchId} created");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Match {matchId} created");
         }
 
 
@@ -193,7 +193,7 @@ namespace Assets.Scripts.Network
                 AbandonedSeconds = 0;
             }
 
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
         }
 
         private async UniTaskVoid CountTimeOfAbandon(int abandon)
@@ -217,7 +217,7 @@ namespace Assets.Scripts.Network
             // Decremented whether or not the dictionary held the player, so repeated calls can
             // push the count below the real number.
             PlayersInMatch--;
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} removed from match {matchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={player.UserId} removed from match {matchId}");
         }
 
         /// <summary>

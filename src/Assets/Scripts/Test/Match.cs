@@ -81,7 +81,7 @@ namespace Assets.Scripts.Test
             // The removal loop is started once per match and stops once every player is removed and
             // the match has been abandoned for the 5 seconds after which Matches closes it.
             CheckPlayersForRemove().Forget();
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Match {matchId} created");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Match {matchId} created");
         }
 
 
@@ -203,7 +203,7 @@ namespace Assets.Scripts.Test
                 AbandonedSeconds = 0;
             }
 
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={player.UserId} changed connection to {player.Connected} in match {matchId}");
         }
 
         private async UniTaskVoid CountTimeOfAbandon(int abandon)
@@ -223,7 +223,7 @@ namespace Assets.Scripts.Test
             // counted out when they disconnected.
             players.Remove(player.UserId);
             PlayersInMatch--;
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={player.UserId} removed from match {matchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={player.UserId} removed from match {matchId}");
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace Assets.Scripts.Test
             UserId = userId;
             MatchId = matchId;
 
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={userId} added to match {matchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={userId} added to match {matchId}");
             // Runs before any subscriber can attach, so the event fired from here has no listeners
             // when called from Match.
             SetConnected(connected);
@@ -57,7 +57,7 @@ namespace Assets.Scripts.Test
             if (!Connected) CountTimeOfDisconnected(++_disconnections).Forget();
             else DisconnectedSeconds = 0;
 
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Player with UserId={UserId} {(Connected ? "connected" : "disconnected")} match {MatchId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Player with UserId={UserId} {(Connected ? "connected" : "disconnected")} match {MatchId}");
             PlayerConnectionChanged?.Invoke(this);
         }
 
@@ -79,7 +79,7 @@ namespace Assets.Scripts.Test
         public void TryAddCharacterToPlayer(ArenaCharacter character)
         {
             Character = character;
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Character added to player with UserId={UserId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Character added to player with UserId={UserId}");
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Assets.Scripts.Test
             ConnPrev = Conn;
             Conn = conn;
             
-            Utilits.LogsDesignManager.Log(new Color32(0, 255, 255, 255), $"Connection added to player with UserId={UserId}");
+            Utilits.LogsDesignManager.Log(Color.cyan, $"Connection added to player with UserId={UserId}");
         }
 
         /// <summary>
