@@ -65,8 +65,7 @@ public class NetworkItemsController : NetworkMatch
 
         IsFiring = true;
         var projectileData = GetProjectileData(projectileId);
-        var delaysBeforeProjectilesMilliseconds = projectileData.DelaysBeforeProjectilesMilliseconds;
-        foreach (int delayBeforeProjectilesMillisecond in delaysBeforeProjectilesMilliseconds)
+        foreach (int delayBeforeProjectilesMillisecond in projectileData.DelaysBeforeProjectilesMilliseconds)
         {
             await UniTask.Delay(delayBeforeProjectilesMillisecond);
 

@@ -44,14 +44,13 @@ namespace Assets.Scenes
                 // Spread is added on X and Z before renormalizing, so larger spread bends the
                 // direction further without changing its length.
                 var newDirection = (direction + new Vector3(Range(-projectile.Data.DispersalValueMin, projectile.Data.DispersalValueMax), 0, Range(-projectile.Data.DispersalValueMin, projectile.Data.DispersalValueMax))).normalized;
-                var finalDirection = newDirection;
                 var rigidbody = projectile.GetComponent<Rigidbody>();
                 // Adds a Rigidbody when the prefab lacks one, since velocity needs it.
                 if (rigidbody == null)
                 {
                     rigidbody = projectile.gameObject.AddComponent<Rigidbody>();
                 }
-                rigidbody.velocity = finalDirection * Range(projectile.Data.SpeedMin, projectile.Data.SpeedMax);
+                rigidbody.velocity = newDirection * Range(projectile.Data.SpeedMin, projectile.Data.SpeedMax);
 
                 DestroyProjectile(projectile);
             }

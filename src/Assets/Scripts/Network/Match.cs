@@ -96,8 +96,7 @@ namespace Assets.Scripts.Network
         /// </summary>
         public MatchPlayer GetMatchPlayer(NetworkConnectionToClient conn)
         {
-            MatchPlayer player = players.Values.FirstOrDefault(p => p.Conn == conn);
-            return player;
+            return players.Values.FirstOrDefault(p => p.Conn == conn);
         }
 
         /// <summary>

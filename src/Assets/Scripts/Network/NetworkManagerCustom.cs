@@ -299,8 +299,8 @@ namespace Assets.Scripts.Network
             if (arenaObject is not Player)
             {
                 //activate collider of default ArenaObject after spawn
-                var colliders2 = arenaObject.GetComponentsInChildren<Collider>();
-                foreach (var collider in colliders2)
+                var spawnedColliders = arenaObject.GetComponentsInChildren<Collider>();
+                foreach (var collider in spawnedColliders)
                 {
                     collider.enabled = true;
                 }
@@ -315,8 +315,7 @@ namespace Assets.Scripts.Network
             Vector3? position = null, Quaternion? rotation = null, bool waitBeforeSpawnCompleted = true)
         {
             var arenaObject = await SpawnArenaObject(arenaCharacterPrefab, arenaCharacterOwner, position, rotation, waitBeforeSpawnCompleted);
-            var arenaCharacterSpawned = arenaObject.GetComponent<ArenaCharacter>();
-            return arenaCharacterSpawned;
+            return arenaObject.GetComponent<ArenaCharacter>();
         }
     }
 }

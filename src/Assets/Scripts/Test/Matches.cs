@@ -83,13 +83,12 @@ namespace Assets.Scripts.Test
 
         public async UniTask<Match> GetAvailableMatch(int millisecondsToWait)
         {
-            var match = await WaitAvailableMatch(millisecondsToWait);
-            return match;
+            return await WaitAvailableMatch(millisecondsToWait);
         }
 
         public async UniTask<Match> WaitAvailableMatch(int millisecondsToWait)
         {
-            var millisecondsLeft = (float)millisecondsToWait;
+            float millisecondsLeft = millisecondsToWait;
 
             // All is true for an empty dictionary, so with no matches the whole timeout is spent.
             // Waiting 2000 ms allows at most two one-second delays before null.
@@ -123,10 +122,7 @@ namespace Assets.Scripts.Test
 
         public async UniTask<Match> GetMatch(int userId, int millisecondsToWaitAvailableMatch)
         {
-            var match = GetMatchByUserId(userId) ??
-                                    await GetAvailableMatch(millisecondsToWaitAvailableMatch);
-
-            return match;
+            return GetMatchByUserId(userId) ?? await GetAvailableMatch(millisecondsToWaitAvailableMatch);
         }
     }
 }

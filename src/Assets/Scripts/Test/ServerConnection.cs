@@ -6,12 +6,8 @@ namespace Assets.Scripts.Test
     {
         public int GetUserId()
         {
-            int res = 0;
-
             // Upper bound is exclusive, so ids range from 1 to int.MaxValue - 1.
-            res = Random.Range(1, int.MaxValue);
-
-            return res;
+            return Random.Range(1, int.MaxValue);
         }
     }
 }
