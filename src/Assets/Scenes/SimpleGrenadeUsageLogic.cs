@@ -14,9 +14,9 @@ namespace Assets.Scenes
         private ProjectileData _explosionProjectileData;
         private int _delayBeforeExplosion;
 
-        public override async UniTask<ItemUsageLogic> Init(NetworkItemsController itemsController, ProjectileData projectileData, Vector3 worldMousePos, ArenaCharacter arenaCharacter)
+        public override async UniTask<ItemUsageLogic> Init(NetworkItemsController itemsController, ProjectileData projectileData, Vector3 worldAimPos, ArenaCharacter arenaCharacter)
         {
-            await base.Init(itemsController, projectileData, worldMousePos, arenaCharacter);
+            await base.Init(itemsController, projectileData, worldAimPos, arenaCharacter);
 
             // Arguments[0] is the id of the explosion's projectile data, Arguments[1] the delay in
             // milliseconds; both must be set for grenade items.

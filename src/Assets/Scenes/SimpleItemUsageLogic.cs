@@ -12,28 +12,28 @@ namespace Assets.Scenes
     /// </summary>
     public class SimpleItemUsageLogic : ItemUsageLogic
     {
-        protected List<Projectile> _pellet;
+        protected List<Projectile> _pellets;
 
         public override async UniTask Use()
         {
             await base.Use();
 
-            _pellet = new List<Projectile>();
+            _pellets = new List<Projectile>();
             for (int i = 0; i < _projectileData.PartsCount; i++)
             {
                 // Stops spawning if the initiator is gone mid-use; already spawned pellets are
                 // then removed unlaunched.
                 if (ArenaCharacterInitiator == null)
                 {
-                    _pellet.ForEach(p => _itemsController.Destroy(p.gameObject));
+                    _pellets.ForEach(p => _itemsController.Destroy(p.gameObject));
                     return;
                 }
 
                 var projectile = await _itemsController.MatchService.NetworkManager.SpawnArenaObject(_projectileData.ArenaObjectPrefab, ArenaCharacterInitiator, ArenaCharacterInitiator.transform.position, Quaternion.identity, isPrefab: false) as Projectile;
-                _pellet.Add(projectile);
+                _pellets.Add(projectile);
             }
 
-            foreach (var projectile in _pellet)
+            foreach (var projectile in _pellets)
             {
                 await projectile.Init(_itemsController.MatchService, _projectileData, _itemsController);
                 projectile.TriggerEnter += OnProjectileTriggerEnter;

@@ -121,11 +121,11 @@ namespace Assets.Scenes
                     Targets.RemoveAll(t => t == null);
                 else
                 {
-                    Vector3 t = Target.transform.position - transform.position;
+                    Vector3 toTarget = Target.transform.position - transform.position;
 
                     // Fires when nothing is hit or the first hit is not on the obstacle layer; an
                     // obstacle in between skips this shot and picks again.
-                    if (!Physics.Raycast(transform.position, t, out RaycastHit hit, t.magnitude) || hit.collider.gameObject.layer != LayerMask.NameToLayer(ObstacleLayerName))
+                    if (!Physics.Raycast(transform.position, toTarget, out RaycastHit hit, toTarget.magnitude) || hit.collider.gameObject.layer != LayerMask.NameToLayer(ObstacleLayerName))
                     {
                         _wait = true;
                         _itemsController.Fire(this, Target.transform.position, _projectileId);
