@@ -1,11 +1,5 @@
 namespace Assets.Scripts.Network
 {
-    using Cysharp.Threading.Tasks;
-    using Mirror;
-    using System.Net.NetworkInformation;
-    using System.Net.Sockets;
-    using UnityEngine;
-
     /// <summary>
     /// Each value is stored as one byte, so it must stay within 0 to 255.
     /// </summary>
